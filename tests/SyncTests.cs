@@ -98,6 +98,47 @@ public class SyncTests : IDisposable
         Assert.Equal(new[] { "Good" }, api.Database.Games.Select(g => g.Name));
     }
 
+    [Fact]
+    public void DisabledGameShowsMessageAndRunsNoTools()
+    {
+        Tools();
+        WriteCsv($"1;PRAGMATA;{Folder("pragmata", "pragmata.exe")};;;;0");
+        var plugin = Start();
+        plugin.OnGameStarted(new OnGameStartedEventArgs { Game = Game("PRAGMATA") });
+        Assert.Contains("[LanvoDex CSV Importer] Игра отключена, для игры требуется свой Steam аккаунт, запуск из Playnite не возможен.", log.Text);
+        Assert.False(File.Exists("prelaunch.log"));
+    }
+
+    [Fact]
+    public void SaveStepsRunBeforePragmataAndRequiem()
+    {
+        Tools();
+        WriteCsv($"1;PRAGMATA;{Folder("pragmata", "pragmata.exe")};C:\\Program Files (x86)\\Steam\\userdata\\12345\\3357650\\remote;;;1",
+            $"2;Resident Evil Requiem;{Folder("re9", "re9.exe")};C:\\Users\\me\\AppData\\Roaming\\GSE Saves\\3764200;;;1");
+        var plugin = Start();
+        plugin.OnGameStarted(new OnGameStartedEventArgs { Game = Game("PRAGMATA") });
+        plugin.OnGameStarted(new OnGameStartedEventArgs { Game = Game("Resident Evil Requiem") });
+        Assert.Equal(new[]
+        {
+            "ludusavi [restore] [--name] [PRAGMATA]",
+            "save-convert [-12345] [-C:\\Program Files (x86)\\Steam\\userdata\\12345\\3357650\\remote] [-pragmata] [-silent]",
+            "ludusavi [restore] [--name] [Resident Evil 9 Requiem]",
+            "save-convert [-22202] [-C:\\Users\\me\\AppData\\Roaming\\GSE Saves\\3764200] [-re9] [-silent]",
+        }, File.ReadAllLines("prelaunch.log"));
+    }
+
+    [Fact]
+    public void EmptySavePathGivesDefaultIdAndUnknownGameRunsNothing()
+    {
+        Tools();
+        WriteCsv($"1;PRAGMATA;{Folder("pragmata", "pragmata.exe")};;;;1");
+        var plugin = Start();
+        plugin.OnGameStarted(new OnGameStartedEventArgs { Game = new Game("Resident Evil Requiem") });
+        Assert.False(File.Exists("prelaunch.log"));
+        plugin.OnGameStarted(new OnGameStartedEventArgs { Game = Game("PRAGMATA") });
+        Assert.Equal("save-convert [-809943303] [-] [-pragmata] [-silent]", File.ReadAllLines("prelaunch.log")[1]);
+    }
+
     private LanvoDexCsvLibraryPlugin Start()
     {
         int ends = SyncEnds();
@@ -111,6 +152,13 @@ public class SyncTests : IDisposable
     {
         string text = log.Text;
         return text.Split("Синхронизация завершена").Length + text.Split("CSV не найден").Length;
+    }
+
+    // Puts the ludusavi and save-convert stand-ins, run bit kept, under the plug-in's literal paths in the working directory.
+    private void Tools()
+    {
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "ludusavi"), @"C:\lanvodex\ludusavi\ludusavi.exe");
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "save-convert"), @"C:\lanvodex\save-convert\save-convert.exe");
     }
 
     private Game Game(string name) => api.Database.Games.Single(g => g.Name == name);
