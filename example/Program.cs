@@ -1,5 +1,6 @@
 // Does the host's part: loads the plug-in marked [LoadPlugin] with the stand-in Playnite API,
-// starts it, prints the library after its sync and starts the games named on the command line.
+// starts it, prints the library after its sync and starts the games named on the command line,
+// unless the plug-in cancels their startup.
 using System;
 using System.IO;
 using System.Linq;
@@ -32,6 +33,8 @@ foreach (var name in args)
     var game = api.Database.Games.FirstOrDefault(g => string.Equals(g.Name, name, StringComparison.OrdinalIgnoreCase));
     if (game == null) { Console.WriteLine($"No game named {name} in the library."); continue; }
     Console.WriteLine($"Starting {game.Name}");
-    plugin.OnGameStarted(new OnGameStartedEventArgs { Game = game });
+    var starting = new OnGameStartingEventArgs { Game = game };
+    plugin.OnGameStarting(starting);
+    Console.WriteLine(starting.CancelStartup ? $"{game.Name}: startup cancelled" : $"{game.Name}: started");
 }
 api.Save();

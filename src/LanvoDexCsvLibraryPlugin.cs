@@ -29,7 +29,7 @@ namespace ZalneTra
         public override void OnApplicationStarted(OnApplicationStartedEventArgs args)
         {
             // Sync runs on a background thread after a fixed 3 second delay. Until it finishes,
-            // _csvByName is empty and OnGameStarted does nothing.
+            // _csvByName is empty and OnGameStarting does nothing.
             Task.Run(async () =>
             {
                 await Task.Delay(3000);
@@ -48,14 +48,15 @@ namespace ZalneTra
                 var csvById = new Dictionary<string, CsvGameEntry>(StringComparer.OrdinalIgnoreCase);
                 // The name map is replaced wholesale; if the same name or ID appears twice, the
                 // later row wins.
-                _csvByName = new Dictionary<string, CsvGameEntry>(StringComparer.OrdinalIgnoreCase);
+                var csvByName = new Dictionary<string, CsvGameEntry>(StringComparer.OrdinalIgnoreCase);
                 foreach (var entry in csvGames)
                 {
                     string idKey = entry.ID?.Trim();
                     if (!string.IsNullOrEmpty(idKey)) csvById[idKey] = entry;
                     string nameKey = entry.NAME?.Trim();
-                    if (!string.IsNullOrEmpty(nameKey)) _csvByName[nameKey] = entry;
+                    if (!string.IsNullOrEmpty(nameKey)) csvByName[nameKey] = entry;
                 }
+                _csvByName = csvByName;
                 Logger.Info($"В CSV найдено {csvById.Count} уникальных ID и {_csvByName.Count} по имени.");
                 var ourGames = PlayniteApi.Database.Games.Where(g => g.PluginId == Id).ToList();
 
@@ -126,11 +127,14 @@ namespace ZalneTra
                     {
                         if (!game.IsInstalled) { game.IsInstalled = true; changed = true; }
                         string newInstallDir = row.PATH?.Trim().Trim('"', ' ');
+                        // PATH may be an .exe file, as on import: its folder is the install folder.
+                        string rowExe = File.Exists(newInstallDir) && Path.GetExtension(newInstallDir).Equals(".exe", StringComparison.OrdinalIgnoreCase) ? newInstallDir : null;
+                        if (rowExe != null) newInstallDir = Path.GetDirectoryName(rowExe);
                         if (!string.IsNullOrEmpty(newInstallDir) && Directory.Exists(newInstallDir) && game.InstallDirectory != newInstallDir) { game.InstallDirectory = newInstallDir; changed = true; Logger.Debug($"Обновлён путь установки для {game.Name}"); }
 
                         // An exe is only looked for when no play action exists, so an action the
-                        // user set is kept. The first top-level .exe is picked, and the order
-                        // comes from the file system.
+                        // user set is kept. The exe that PATH names is picked, else the first
+                        // top-level .exe, and the order comes from the file system.
                         if (game.GameActions == null || !game.GameActions.Any(a => a.IsPlayAction))
                         {
                             string exeToAdd = null;
@@ -138,7 +142,7 @@ namespace ZalneTra
                             if (!string.IsNullOrEmpty(game.InstallDirectory) && Directory.Exists(game.InstallDirectory))
                             {
                                 var files = Directory.GetFiles(game.InstallDirectory, "*.exe", SearchOption.TopDirectoryOnly);
-                                if (files.Length > 0) { exeToAdd = files[0]; workingDir = game.InstallDirectory; }
+                                if (files.Length > 0) { exeToAdd = rowExe ?? files[0]; workingDir = game.InstallDirectory; }
                             }
                             if (!string.IsNullOrEmpty(exeToAdd))
                             {
@@ -176,6 +180,7 @@ namespace ZalneTra
                 // Links are replaced on every pass even when nothing else changed; this does not
                 // count toward the updated total.
                 game.Links = links;
+                PlayniteApi.Database.Games.Update(game);
 
                 if (changed) updated++;
             }
@@ -230,9 +235,9 @@ namespace ZalneTra
                     // two CSV rows pointing to one folder import only the first.
                     if (existingInstallDirs.Contains(installDir)) { Logger.Debug($"Папка установки '{installDir}' уже используется, пропускаем."); continue; }
 
-                    // The ?? only applies when ID is null (no ID column or a short row); an empty
-                    // ID stays empty and does not get a GUID.
-                    string externalId = row.ID?.Trim() ?? Guid.NewGuid().ToString();
+                    // A null ID (no ID column or a short row) is taken as empty, so the game is kept
+                    // across syncs like one with an empty ID and is matched by name.
+                    string externalId = row.ID?.Trim() ?? "";
                     bool isInstalled = (row.ENABLED?.Trim() == "1" || string.Equals(row.ENABLED?.Trim(), "true", StringComparison.OrdinalIgnoreCase));
 
                     var newGame = new Game(name)
@@ -292,7 +297,7 @@ namespace ZalneTra
             return GetLanvoDexIdFromGame(game);
         }
 
-        public override void OnGameStarted(OnGameStartedEventArgs args)
+        public override void OnGameStarting(OnGameStartingEventArgs args)
         {
             var game = args.Game;
             // Lookup is by library name only. A game whose name differs from the CSV NAME gets
@@ -300,9 +305,9 @@ namespace ZalneTra
             if (_csvByName.TryGetValue(game.Name, out var row))
             {
                 bool isEnabled = (row.ENABLED?.Trim() == "1" || string.Equals(row.ENABLED?.Trim(), "true", StringComparison.OrdinalIgnoreCase));
-                // This only shows a message; the return skips the pre-launch steps, but the game
-                // has already been started.
-                if (!isEnabled) { PlayniteApi.Dialogs.ShowMessage("Игра отключена, для игры требуется свой Steam аккаунт, запуск из Playnite не возможен.", "LanvoDex CSV Importer"); return; }
+                // A disabled game is not started: the message is shown, startup is cancelled and
+                // the pre-launch steps are skipped.
+                if (!isEnabled) { args.CancelStartup = true; PlayniteApi.Dialogs.ShowMessage("Игра отключена, для игры требуется свой Steam аккаунт, запуск из Playnite не возможен.", "LanvoDex CSV Importer"); return; }
                 ExecutePreLaunchScripts(game, row);
             }
         }
@@ -319,7 +324,7 @@ namespace ZalneTra
                     string savePath = row.SAVES_PATH ?? "";
                     Logger.Info($"Выполнение предзапускных скриптов для PRAGMATA (steamId={steamId}, savePath={savePath})");
 
-                    // This runs inside OnGameStarted and blocks the calling thread until the
+                    // This runs inside OnGameStarting and blocks the calling thread until the
                     // external tool exits, so a hung tool delays the handler indefinitely. Errors
                     // are logged and swallowed, so the next step runs even if the restore failed.
                     Task.Run(() =>
@@ -336,6 +341,7 @@ namespace ZalneTra
                                 RedirectStandardError = true
                             }))
                             {
+                                process.BeginOutputReadLine(); process.BeginErrorReadLine();
                                 process.WaitForExit();
                                 Logger.Info($"Ludusavi restore для PRAGMATA завершён с кодом {process.ExitCode}");
                             }
@@ -352,21 +358,20 @@ namespace ZalneTra
                             // already put in place; running both at once would convert stale
                             // files.
                             string exePath = @"C:\lanvodex\save-convert\save-convert.exe";
-                            // Spaces are removed from the id because it is passed unquoted; a
-                            // space would split it into two arguments.
+                            // Quotes and spaces are removed from the id.
                             string safeSteamId = steamId.Replace("\"", "").Replace(" ", "");
                             string safeSavePath = savePath.Replace("\"", "");
-                            string args = $"-{safeSteamId} -\"{safeSavePath}\" -pragmata -silent";
                             using (var process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
                             {
                                 FileName = exePath,
-                                Arguments = args,
+                                ArgumentList = { "-" + safeSteamId, "-" + safeSavePath, "-pragmata", "-silent" },
                                 UseShellExecute = false,
                                 CreateNoWindow = true,
                                 RedirectStandardOutput = true,
                                 RedirectStandardError = true
                             }))
                             {
+                                process.BeginOutputReadLine(); process.BeginErrorReadLine();
                                 process.WaitForExit();
                                 Logger.Info($"Конвертация для PRAGMATA завершена с кодом {process.ExitCode}");
                             }
@@ -394,6 +399,7 @@ namespace ZalneTra
                                 RedirectStandardError = true
                             }))
                             {
+                                process.BeginOutputReadLine(); process.BeginErrorReadLine();
                                 process.WaitForExit();
                                 Logger.Info($"Ludusavi restore для RE9 завершён с кодом {process.ExitCode}");
                             }
@@ -408,17 +414,17 @@ namespace ZalneTra
                             string exePath = @"C:\lanvodex\save-convert\save-convert.exe";
                             string safeSteamId = steamId.Replace("\"", "").Replace(" ", "");
                             string safeSavePath = savePath.Replace("\"", "");
-                            string args = $"-{safeSteamId} -\"{safeSavePath}\" -re9 -silent";
                             using (var process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
                             {
                                 FileName = exePath,
-                                Arguments = args,
+                                ArgumentList = { "-" + safeSteamId, "-" + safeSavePath, "-re9", "-silent" },
                                 UseShellExecute = false,
                                 CreateNoWindow = true,
                                 RedirectStandardOutput = true,
                                 RedirectStandardError = true
                             }))
                             {
+                                process.BeginOutputReadLine(); process.BeginErrorReadLine();
                                 process.WaitForExit();
                                 Logger.Info($"Конвертация для RE9 завершена с кодом {process.ExitCode}");
                             }

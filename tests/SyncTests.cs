@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Playnite.SDK;
 using Playnite.SDK.Events;
 using Playnite.SDK.Models;
@@ -62,23 +63,34 @@ public class SyncTests : IDisposable
     [Fact]
     public void NextStartUpdatesAndRemovesGames()
     {
-        string alpha = Folder("alpha", "alpha.exe"), beta = Folder("beta", "beta.exe"), other = Folder("other", "other.exe");
+        string alpha = Folder("alpha", "alpha.exe"), beta = Folder("beta", "beta.exe"), other = Folder("other", "other.exe"), gamma = Folder("gamma", "gamma.exe");
         var foreign = new Game("Other") { PluginId = Guid.NewGuid(), GameId = "x", IsInstalled = true, InstallDirectory = other, GameActions = new() { new GameAction { Path = other + "/other.exe", IsPlayAction = true } } };
         api.Database.Games.Add(foreign);
-        WriteCsv($"1;Alpha;{alpha};;;;1", $"2;Beta;{beta};;;;1");
+        WriteCsv($"1;Alpha;{alpha};;;;1", $"2;Beta;{beta};;;;1", $"3;Gamma;{gamma}/gamma.exe;;;;0");
         Start();
 
-        WriteCsv($"1;Alpha;{alpha};;;;0", $"9;Other;{other};;pad;;0");
+        WriteCsv($"1;Alpha;{alpha};;;;0", $"9;Other;{other};;pad;;0", $"3;Gamma;{gamma}/gamma.exe;;;;1");
         Start();
 
-        Assert.Equal(new[] { "Alpha", "Other" }, api.Database.Games.Select(g => g.Name).OrderBy(n => n));
-        var alphaGame = Game("Alpha");
+        Assert.Equal(new[] { "Alpha", "Gamma", "Other" }, api.Database.Games.Select(g => g.Name).OrderBy(n => n));
+        api.Save();
+        var saved = new PlayniteHost();
+        saved.Load();
+        var alphaGame = saved.Database.Games.Single(g => g.Name == "Alpha");
         Assert.Equal((false, null, null), (alphaGame.IsInstalled, alphaGame.InstallDirectory, alphaGame.GameActions));
         Assert.Equal("Импортировано из CSV. ID: 1" + Disabled, alphaGame.Notes);
+        var enabled = Game("Gamma");
+        Assert.Equal((true, gamma, gamma + "/gamma.exe"), (enabled.IsInstalled, enabled.InstallDirectory, Assert.Single(enabled.GameActions).Path));
 
         Assert.Equal((true, other, "Импортировано из CSV. ID: 9" + Disabled), (foreign.IsInstalled, foreign.InstallDirectory, foreign.Notes));
         Assert.Single(foreign.GameActions);
         Assert.Equal(new[] { "Поддержка геймпада", "Включена" }, foreign.Links.Select(l => l.Name));
+
+        File.WriteAllLines(CsvPath, new[] { "NAME;PATH;ENABLED", $"Alpha;{alpha};1" });
+        Start();
+        var noId = Game("Alpha");
+        Start();
+        Assert.Same(noId, Game("Alpha"));
     }
 
     [Fact]
@@ -104,7 +116,9 @@ public class SyncTests : IDisposable
         Tools();
         WriteCsv($"1;PRAGMATA;{Folder("pragmata", "pragmata.exe")};;;;0");
         var plugin = Start();
-        plugin.OnGameStarted(new OnGameStartedEventArgs { Game = Game("PRAGMATA") });
+        var starting = new OnGameStartingEventArgs { Game = Game("PRAGMATA") };
+        plugin.OnGameStarting(starting);
+        Assert.True(starting.CancelStartup);
         Assert.Contains("[LanvoDex CSV Importer] Игра отключена, для игры требуется свой Steam аккаунт, запуск из Playnite не возможен.", log.Text);
         Assert.False(File.Exists("prelaunch.log"));
     }
@@ -113,17 +127,17 @@ public class SyncTests : IDisposable
     public void SaveStepsRunBeforePragmataAndRequiem()
     {
         Tools();
-        WriteCsv($"1;PRAGMATA;{Folder("pragmata", "pragmata.exe")};C:\\Program Files (x86)\\Steam\\userdata\\12345\\3357650\\remote;;;1",
-            $"2;Resident Evil Requiem;{Folder("re9", "re9.exe")};C:\\Users\\me\\AppData\\Roaming\\GSE Saves\\3764200;;;1");
+        WriteCsv($"1;PRAGMATA;{Folder("pragmata", "pragmata.exe")};C:\\Program Files (x86)\\Steam\\userdata\\12345\\3357650\\remote\\;;;1",
+            $"2;Resident Evil Requiem;{Folder("re9", "re9.exe")};C:\\Users\\me\\AppData\\Roaming\\GSE Saves\\3764200\\;;;1");
         var plugin = Start();
-        plugin.OnGameStarted(new OnGameStartedEventArgs { Game = Game("PRAGMATA") });
-        plugin.OnGameStarted(new OnGameStartedEventArgs { Game = Game("Resident Evil Requiem") });
+        plugin.OnGameStarting(new OnGameStartingEventArgs { Game = Game("PRAGMATA") });
+        plugin.OnGameStarting(new OnGameStartingEventArgs { Game = Game("Resident Evil Requiem") });
         Assert.Equal(new[]
         {
             "ludusavi [restore] [--name] [PRAGMATA]",
-            "save-convert [-12345] [-C:\\Program Files (x86)\\Steam\\userdata\\12345\\3357650\\remote] [-pragmata] [-silent]",
+            "save-convert [-12345] [-C:\\Program Files (x86)\\Steam\\userdata\\12345\\3357650\\remote\\] [-pragmata] [-silent]",
             "ludusavi [restore] [--name] [Resident Evil 9 Requiem]",
-            "save-convert [-22202] [-C:\\Users\\me\\AppData\\Roaming\\GSE Saves\\3764200] [-re9] [-silent]",
+            "save-convert [-22202] [-C:\\Users\\me\\AppData\\Roaming\\GSE Saves\\3764200\\] [-re9] [-silent]",
         }, File.ReadAllLines("prelaunch.log"));
     }
 
@@ -133,10 +147,15 @@ public class SyncTests : IDisposable
         Tools();
         WriteCsv($"1;PRAGMATA;{Folder("pragmata", "pragmata.exe")};;;;1");
         var plugin = Start();
-        plugin.OnGameStarted(new OnGameStartedEventArgs { Game = new Game("Resident Evil Requiem") });
+        plugin.OnGameStarting(new OnGameStartingEventArgs { Game = new Game("Resident Evil Requiem") });
         Assert.False(File.Exists("prelaunch.log"));
-        plugin.OnGameStarted(new OnGameStartedEventArgs { Game = Game("PRAGMATA") });
+        plugin.OnGameStarting(new OnGameStartingEventArgs { Game = Game("PRAGMATA") });
         Assert.Equal("save-convert [-809943303] [-] [-pragmata] [-silent]", File.ReadAllLines("prelaunch.log")[1]);
+
+        // A restore that writes more than a pipe holds must not hang the start.
+        File.WriteAllText(@"C:\lanvodex\ludusavi\ludusavi.exe", "#!/bin/sh\nhead -c 1000000 /dev/zero\nhead -c 1000000 /dev/zero >&2\n");
+        var start = Task.Run(() => plugin.OnGameStarting(new OnGameStartingEventArgs { Game = Game("PRAGMATA") }));
+        Assert.True(SpinWait.SpinUntil(() => start.IsCompleted, 30000), "restore output blocked the start");
     }
 
     private LanvoDexCsvLibraryPlugin Start()

@@ -23,7 +23,7 @@ namespace Playnite.SDK.Plugins
         public abstract Guid Id { get; }
         public abstract string Name { get; }
         public virtual void OnApplicationStarted(OnApplicationStartedEventArgs args) { }
-        public virtual void OnGameStarted(OnGameStartedEventArgs args) { }
+        public virtual void OnGameStarting(OnGameStartingEventArgs args) { }
     }
 }
 
@@ -31,8 +31,9 @@ namespace Playnite.SDK.Events
 {
     public class OnApplicationStartedEventArgs { }
 
-    public class OnGameStartedEventArgs
+    public class OnGameStartingEventArgs
     {
         public Game Game { get; set; }
+        public bool CancelStartup { get; set; }
     }
 }

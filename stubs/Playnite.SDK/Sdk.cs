@@ -42,9 +42,14 @@ namespace Playnite.SDK
 
     public interface IGameDatabase
     {
-        ICollection<Game> Games { get; }
+        IItemCollection<Game> Games { get; }
         ITagCollection Tags { get; }
         IDisposable BufferedUpdate();
+    }
+
+    public interface IItemCollection<TItem> : ICollection<TItem>
+    {
+        void Update(TItem item);
     }
 
     public interface ITagCollection : ICollection<Tag>
