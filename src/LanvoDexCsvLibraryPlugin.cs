@@ -84,7 +84,7 @@ namespace ZalneTra
         private int RemoveMissingGames(List<Game> pluginGames, Dictionary<string, CsvGameEntry> csvById)
         {
             int removed = 0;
-            foreach (var game in pluginGames.ToList())
+            foreach (var game in pluginGames)
             {
                 string extId = GetExternalId(game);
                 if (string.IsNullOrEmpty(extId)) { Logger.Warn($"Игра '{game.Name}' не имеет внешнего ID, пропускаем."); continue; }
@@ -357,13 +357,12 @@ namespace ZalneTra
                             // starts, so the conversion always runs on saves that ludusavi has
                             // already put in place; running both at once would convert stale
                             // files.
-                            string exePath = @"C:\lanvodex\save-convert\save-convert.exe";
                             // Quotes and spaces are removed from the id.
                             string safeSteamId = steamId.Replace("\"", "").Replace(" ", "");
                             string safeSavePath = savePath.Replace("\"", "");
                             using (var process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
                             {
-                                FileName = exePath,
+                                FileName = @"C:\lanvodex\save-convert\save-convert.exe",
                                 ArgumentList = { "-" + safeSteamId, "-" + safeSavePath, "-pragmata", "-silent" },
                                 UseShellExecute = false,
                                 CreateNoWindow = true,
@@ -411,12 +410,11 @@ namespace ZalneTra
                     {
                         try
                         {
-                            string exePath = @"C:\lanvodex\save-convert\save-convert.exe";
                             string safeSteamId = steamId.Replace("\"", "").Replace(" ", "");
                             string safeSavePath = savePath.Replace("\"", "");
                             using (var process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
                             {
-                                FileName = exePath,
+                                FileName = @"C:\lanvodex\save-convert\save-convert.exe",
                                 ArgumentList = { "-" + safeSteamId, "-" + safeSavePath, "-re9", "-silent" },
                                 UseShellExecute = false,
                                 CreateNoWindow = true,
