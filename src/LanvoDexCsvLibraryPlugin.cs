@@ -105,8 +105,7 @@ namespace ZalneTra
                 // Matching is by external ID first. Name lookup is the fallback, so games from
                 // other plugins with a matching name are also picked up here, but only notes and
                 // links are changed for them.
-                if (!string.IsNullOrEmpty(extId) && csvById.TryGetValue(extId, out row)) { }
-                else { _csvByName.TryGetValue(game.Name, out row); }
+                if (string.IsNullOrEmpty(extId) || !csvById.TryGetValue(extId, out row)) _csvByName.TryGetValue(game.Name, out row);
                 if (row == null) continue;
 
                 // Only "1" or "true" (any case, trimmed) count as enabled. Empty, missing or other
@@ -162,7 +161,7 @@ namespace ZalneTra
                         if (game.IsInstalled) { game.IsInstalled = false; changed = true; }
                         if (!string.IsNullOrEmpty(game.InstallDirectory)) { game.InstallDirectory = null; changed = true; }
                         // Any non-empty action list is cleared, not only play actions.
-                        if ((game.GameActions != null && game.GameActions.Any(a => a.IsPlayAction)) || (game.GameActions?.Count > 0))
+                        if (game.GameActions?.Count > 0)
                         {
                             game.GameActions = null;
                             try { var prop = game.GetType().GetProperty("Actions"); if (prop != null && prop.CanWrite) prop.SetValue(game, null); } catch (Exception ex) { Logger.Error(ex, "Ошибка удаления из Actions"); }
